@@ -30,6 +30,10 @@ namespace WarPackUpdater
 
                 this.um = new UpdateManager();
                 this.InitializeComponent();
+                this.PreviewKeyDown += (sender, e) =>
+                {
+                    if (e.Key == Key.I && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) this.IdHotkeyExecuted();
+                };
 
                 // The worker is only wired up when the server answers; otherwise the process exits
                 // and the window never opens.
