@@ -161,9 +161,6 @@ namespace WarPackUpdater
                         this.TotalProgressbar.Dispatcher.Invoke(
                             () => this.TotalProgressbar.Value = 0,
                             DispatcherPriority.Background);
-                        // Cleared before each run because a cancel from the previous run would
-                        // otherwise stop this one immediately.
-                        this.um.cancellationPending = false;
                         this.um.StartUpdate();
                         // Fills the bar even when cancelled or when the file count did not match
                         // the steps reported.
@@ -235,6 +232,9 @@ namespace WarPackUpdater
                 if (!this.worker.IsBusy)
                 {
                     // The same button starts and cancels; the worker's busy state decides which.
+                    // Cleared before the worker starts: a cancel from the previous run would otherwise
+                    // stop this one, and a cancel clicked while the worker checks or prepares must stay.
+                    this.um.cancellationPending = false;
                     this.worker.RunWorkerAsync();
 
                     // worker is not busy and starts new update
