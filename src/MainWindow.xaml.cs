@@ -180,7 +180,7 @@ namespace WarPackUpdater
             {
                 // Exceptions are caught here, so e.Error in update_completed stays null for
                 // failures inside this block.
-                MessageBoxResult result = MessageBox.Show(
+                MessageBox.Show(
                     "Update cancelled due to unexepcted error.",
                     "Error",
                     MessageBoxButton.OK,
