@@ -139,7 +139,7 @@ namespace WarPackUpdater
                     DispatcherPriority.Background,
                     new Action(() => this.UpdateLog.AppendText("\r" + DateTime.Now.ToString() + ": Update started")));
                 }
-                // Hands the controls to the manager, which presumably updates them itself during
+                // Hands the controls to the manager, which logs and steps the bar itself during
                 // StartUpdate.
                 this.um.TotalProgressBar = this.TotalProgressbar;
                 this.um.UpdateLog = this.UpdateLog;
